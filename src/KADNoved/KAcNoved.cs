@@ -524,6 +524,7 @@ namespace KAcNovedBD
             g_valueB = valueB;
 
             com = new ServiceWrapper<ServiceReference.IKAcNovedWCF>(valueA, valueB).Channel;
+            ((System.ServiceModel.IClientChannel)com).Faulted += OnChannelFaulted;
         }
 
         private void OnChannelFaulted(object sender, EventArgs e)

@@ -145,10 +145,10 @@ namespace KAcNovedBD.Tests
         [Fact]
         public void SesionInactiva_EjecutarSQLReconectaYGenericAvisa()
         {
-            KAcNoved v_kacnoved = Conectar(1);
-            Thread.Sleep(2000);
+            KAcNoved v_kacnoved = Conectar(2);
+            Thread.Sleep(3000);
             Assert.Equal(new object[] { "ana" }, (object[])Filas(v_kacnoved, "SELECT @usuario")[0]);
-            Thread.Sleep(2000);
+            Thread.Sleep(3000);
             object v_datos;
             COMException v_ex = Assert.Throws<COMException>(() => v_kacnoved.Generic(new object[] { "SELECT 1" }, out v_datos));
             Assert.Contains("El tiempo de inactividad ha sido superado", v_ex.Message);
