@@ -53,14 +53,9 @@ namespace KAcNovedBD
                 else
                     return v_ApplyUpdates2;
             }
-            catch (TimeoutException)
+            catch (TimeoutException timeEx)
             {
-                this.InicializaServer();
-                Object v_ApplyUpdates2 = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (v_ApplyUpdates2 == null)
-                    return System.DBNull.Value;
-                else
-                    return v_ApplyUpdates2;
+                throw new System.Runtime.InteropServices.COMException(timeEx.GetType().FullName + Message);
             }
             catch (System.Exception ex)
             {
@@ -279,7 +274,7 @@ namespace KAcNovedBD
             {
                 p_data_out = 0;
                 p_txtError = timeEx.Message;
-                return 0;
+                return 1;
             }
             catch (System.Exception ex)
             {
@@ -472,14 +467,9 @@ namespace KAcNovedBD
                 pDataOUT = auxOUT;
                 return v_EjecutarSql;
             }
-            catch (TimeoutException)
+            catch (System.TimeoutException timeEx)
             {
-                this.InicializaServer();
-                object[] aux1 = (object[])(pDataIN);
-                Object[] auxOUT;
-                int v_EjecutarSql = com.EjecutarSQL(aux1, out auxOUT, out pStError);
-                pDataOUT = auxOUT;
-                return v_EjecutarSql;
+                throw new System.Runtime.InteropServices.COMException(timeEx.GetType().FullName + "  " + Message);
             }
             catch (System.Exception ex)
             {

@@ -1,13 +1,18 @@
 // Stand-in for the KAcNoved application server (Kactus's back end), which can't be had here.
-// Listens on 127.0.0.1 and speaks to a NetTcpBinding(SecurityMode.None) client: .NET Message
-// Framing over a TcpListener, binary session encoding, one ServicioKAcNoved per session.
+// Listens on 127.0.0.1 and speaks to a NetTcpBinding(SecurityMode.Transport) client: .NET Message
+// Framing over a TcpListener, TLS with a self-signed certificate for 127.0.0.1 that the current
+// user keeps and trusts, binary session encoding, one ServicioKAcNoved per session.
 using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.Serialization;
+using System.Security.Authentication;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.Threading;
@@ -20,9 +25,10 @@ namespace KAcNovedServer
     public class Servidor
     {
         public const string NS = "http://kactus";
-        private const int TamanoMaximo = 65536;
+        private const int TamanoMaximo = int.MaxValue;
 
         private static BufferManager g_buffers = BufferManager.CreateBufferManager(0, TamanoMaximo);
+        private static X509Certificate2 g_certificado = CrearCertificado();
         private TcpListener g_escucha;
         private SqliteConnection g_baseDatos; // mantiene viva la base en memoria mientras corre el servidor
         private string g_cadena;
@@ -59,6 +65,26 @@ namespace KAcNovedServer
             return v_servidor;
         }
 
+        // El mismo en cada arranque: el primero lo guarda en los certificados del usuario actual y lo hace raíz de confianza
+        private static X509Certificate2 CrearCertificado()
+        {
+            using (X509Store v_propios = new X509Store(StoreName.My, StoreLocation.CurrentUser, OpenFlags.ReadWrite))
+            {
+                X509Certificate2Collection v_hallados = v_propios.Certificates.Find(X509FindType.FindBySubjectName, "KAcNoved sustituto", false);
+                if (v_hallados.Count > 0)
+                    return v_hallados[0];
+                using (RSA v_clave = RSA.Create(2048))
+                {
+                    CertificateRequest v_pedido = new CertificateRequest("CN=127.0.0.1, O=KAcNoved sustituto", v_clave, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                    X509Certificate2 v_certificado = v_pedido.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(10));
+                    v_propios.Add(v_certificado);
+                    using (X509Store v_raiz = new X509Store(StoreName.Root, StoreLocation.CurrentUser, OpenFlags.ReadWrite))
+                        v_raiz.Add(X509CertificateLoader.LoadCertificate(v_certificado.RawData));
+                    return v_certificado;
+                }
+            }
+        }
+
         private void Escuchar()
         {
             while (true)
@@ -71,7 +97,7 @@ namespace KAcNovedServer
         // Una conexión puede llevar varias sesiones seguidas: cada preámbulo abre una nueva
         private void Atender(TcpClient p_cliente)
         {
-            NetworkStream v_flujo = p_cliente.GetStream();
+            Stream v_flujo = p_cliente.GetStream();
             v_flujo.ReadTimeout = g_inactividad * 1000;
             MessageEncoder v_codificador = null;
             ServicioKAcNoved v_servicio = null;
@@ -91,7 +117,16 @@ namespace KAcNovedServer
                         case 0x02: // via
                             Leer(v_flujo, LeerTamano(v_flujo));
                             break;
-                        case 0x0C: // fin del preámbulo
+                        case 0x09: // pedido de mejora: application/ssl-tls
+                            Leer(v_flujo, LeerTamano(v_flujo));
+                            v_flujo.WriteByte(0x0A);
+                            SslStream v_tls = new SslStream(v_flujo);
+                            v_tls.AuthenticateAsServer(g_certificado);
+                            v_flujo = v_tls;
+                            break;
+                        case 0x0C: // fin del preámbulo: solo se atiende sobre TLS
+                            if (!(v_flujo is SslStream))
+                                return;
                             v_codificador = new BinaryMessageEncodingBindingElement().CreateMessageEncoderFactory().CreateSessionEncoder();
                             v_servicio = new ServicioKAcNoved(g_cadena);
                             v_flujo.WriteByte(0x0B);
@@ -116,6 +151,10 @@ namespace KAcNovedServer
             catch (IOException)
             {
                 // sesión inactiva: se cierra la conexión, como el servidor real
+            }
+            catch (AuthenticationException)
+            {
+                // el cliente no aceptó el certificado
             }
             finally
             {

@@ -1,5 +1,7 @@
 using System;
+using System.Reflection;
 using System.Runtime.InteropServices;
+using System.ServiceModel;
 using System.Threading;
 using KAcNovedBD;
 using KAcNovedServer;
@@ -35,12 +37,30 @@ namespace KAcNovedBD.Tests
             return (object[])v_datos;
         }
 
+        // El cliente espera cada respuesta solo p_espera
+        private static void Esperar(KAcNoved p_kacnoved, TimeSpan p_espera)
+        {
+            object v_canal = typeof(KAcNoved).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(p_kacnoved);
+            ((IContextChannel)v_canal).OperationTimeout = p_espera;
+        }
+
+        // Una tabla cuyo INSERT tarda unos segundos en el servidor, y un cliente que espera solo medio segundo
+        private static void TablaLenta(KAcNoved p_kacnoved)
+        {
+            Filas(p_kacnoved, "CREATE TABLE lenta(a)");
+            Filas(p_kacnoved, "CREATE TRIGGER lenta_t AFTER INSERT ON lenta BEGIN SELECT (WITH RECURSIVE c(n) AS (SELECT 1 UNION ALL SELECT n + 1 FROM c WHERE n < 10000000) SELECT count(*) FROM c); END");
+            Esperar(p_kacnoved, TimeSpan.FromMilliseconds(500));
+        }
+
         [Fact]
         public void ProgramLogin_IniciaSesionYDisposeLaTermina()
         {
             KAcNoved v_kacnoved = Abrir(600);
             object v_datos;
             string v_error;
+            Esperar(v_kacnoved, TimeSpan.FromTicks(1));
+            Assert.NotEqual(0, v_kacnoved.ProgramLogin(new object[] { "ana" }, out v_datos, out v_error));
+            v_kacnoved = Abrir(600);
             Assert.Equal(1, v_kacnoved.ProgramLogin(new object[] { "" }, out v_datos, out v_error));
             Assert.Equal("Usuario requerido", v_error);
             Assert.Equal(0, v_kacnoved.ProgramLogin(new object[] { "ana" }, out v_datos, out v_error));
@@ -58,10 +78,14 @@ namespace KAcNovedBD.Tests
             object[] v_filas = Filas(v_kacnoved, "SELECT * FROM t ORDER BY a");
             Assert.Equal(new object[] { 1L, "uno" }, (object[])v_filas[0]);
             Assert.Equal(new object[] { 2L, null }, (object[])v_filas[1]);
+            Assert.Equal(100000, ((string)((object[])Filas(v_kacnoved, "SELECT printf('%.*c', 100000, 'x')")[0])[0]).Length);
             object v_datos;
             string v_error;
             Assert.NotEqual(0, v_kacnoved.EjecutarSQL(new object[] { "SELEC 1" }, out v_datos, out v_error));
             Assert.Contains("syntax error", v_error);
+            TablaLenta(v_kacnoved);
+            Assert.Throws<COMException>(() => v_kacnoved.EjecutarSQL(new object[] { "INSERT INTO lenta VALUES (1)" }, out v_datos, out v_error));
+            Assert.Equal(new object[] { 1L }, (object[])Filas(v_kacnoved, "SELECT count(*) FROM lenta")[0]);
         }
 
         [Fact]
@@ -140,6 +164,9 @@ namespace KAcNovedBD.Tests
             Assert.Equal(new object[] { 1L, "uno" }, (object[])v_filas[0]);
             object[] v_datos = (object[])v_kacnoved.AS_DataRequest("clientes", new object[] { "SELECT nombre FROM clientes WHERE id > @p1", 2 });
             Assert.Equal(new object[] { "tres" }, (object[])v_datos[0]);
+            TablaLenta(v_kacnoved);
+            Assert.Throws<COMException>(() => v_kacnoved.AS_ApplyUpdates("lenta", new object[] { new object[] { 1 } }, -1, out v_errores, ref v_propietario));
+            Assert.Equal(new object[] { 1L }, (object[])Filas(v_kacnoved, "SELECT count(*) FROM lenta")[0]);
         }
 
         [Fact]
