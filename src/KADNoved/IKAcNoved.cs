@@ -10,7 +10,7 @@ namespace KAcNovedBD
     [Guid("E75A2504-1E70-46BD-A02C-388E2D4805CC")]
     public interface IKAcNoved
     {
-        void Set_Appserver(String valueA, String valueB);
+        void Set_Appserver(String pStServidor, String pStServicio);
 
         int ProgramLogin(Object p_data_in, out Object p_data_out, out string p_txtError);
 

@@ -17,14 +17,14 @@ namespace KAcNovedBD
         private object g_data_out;
         private string g_Txterror;
 
-        private string g_valueA;
-        private string g_valueB;
+        private string g_servidor;
+        private string g_servicio;
 
         public KAcNoved() { }
 
         private void InicializaServer()
         {
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_servidor, g_servicio);
             if (this.ProgramLogin(g_data_in, out g_data_out, out g_Txterror) != 0) //EL PROGRAMA NO DEBE TERMINAR SINO SE PIERDE LA VARIABLE DE SESION
                 throw new System.Runtime.InteropServices.COMException(g_Txterror);
         }
@@ -508,12 +508,12 @@ namespace KAcNovedBD
         String Message = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
 
 
-        public void Set_Appserver(String valueA, String valueB)
+        public void Set_Appserver(String pStServidor, String pStServicio)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_servidor = pStServidor;
+            g_servicio = pStServicio;
 
-            com = new ServiceWrapper<ServiceReference.IKAcNovedWCF>(valueA, valueB).Channel;
+            com = new ServiceWrapper<ServiceReference.IKAcNovedWCF>(pStServidor, pStServicio).Channel;
             ((System.ServiceModel.IClientChannel)com).Faulted += OnChannelFaulted;
         }
 
