@@ -55,7 +55,7 @@ namespace KAcNovedBD
             }
             catch (TimeoutException timeEx)
             {
-                throw new System.Runtime.InteropServices.COMException(timeEx.GetType().FullName + Message);
+                throw new System.Runtime.InteropServices.COMException(timeEx.GetType().FullName + g_MensajeInactividad);
             }
             catch (System.Exception ex)
             {
@@ -135,7 +135,7 @@ namespace KAcNovedBD
             }
             catch (TimeoutException timeEx)
             {
-                throw new System.Runtime.InteropServices.COMException(timeEx.GetType().FullName + Message);
+                throw new System.Runtime.InteropServices.COMException(timeEx.GetType().FullName + g_MensajeInactividad);
             }
             catch (System.Exception ex)
             {
@@ -160,7 +160,7 @@ namespace KAcNovedBD
             }
             catch (TimeoutException timeEx)
             {
-                throw new System.Runtime.InteropServices.COMException(timeEx.GetType().FullName + Message);
+                throw new System.Runtime.InteropServices.COMException(timeEx.GetType().FullName + g_MensajeInactividad);
             }
             catch (System.Exception ex)
             {
@@ -185,7 +185,7 @@ namespace KAcNovedBD
             }
             catch (TimeoutException timeEx)
             {
-                throw new System.Runtime.InteropServices.COMException(timeEx.GetType().FullName + Message);
+                throw new System.Runtime.InteropServices.COMException(timeEx.GetType().FullName + g_MensajeInactividad);
             }
             catch (System.Exception ex)
             {
@@ -210,7 +210,7 @@ namespace KAcNovedBD
             }
             catch (TimeoutException timeEx)
             {
-                throw new System.Runtime.InteropServices.COMException(timeEx.GetType().FullName + Message);
+                throw new System.Runtime.InteropServices.COMException(timeEx.GetType().FullName + g_MensajeInactividad);
             }
             catch (System.Exception ex)
             {
@@ -234,7 +234,7 @@ namespace KAcNovedBD
             }
             catch (TimeoutException timeEx)
             {
-                throw new System.Runtime.InteropServices.COMException(timeEx.GetType().FullName + Message);
+                throw new System.Runtime.InteropServices.COMException(timeEx.GetType().FullName + g_MensajeInactividad);
             }
             catch (System.Exception ex)
             {
@@ -306,11 +306,11 @@ namespace KAcNovedBD
             }
             catch (CommunicationException commEx)
             {
-                throw new System.Runtime.InteropServices.COMException(commEx.GetType().FullName + Message);
+                throw new System.Runtime.InteropServices.COMException(commEx.GetType().FullName + g_MensajeInactividad);
             }
             catch (TimeoutException timeEx)
             {
-                throw new System.Runtime.InteropServices.COMException(timeEx.GetType().FullName + Message);
+                throw new System.Runtime.InteropServices.COMException(timeEx.GetType().FullName + g_MensajeInactividad);
             }
             catch (System.Exception ex)
             {
@@ -330,11 +330,11 @@ namespace KAcNovedBD
             }
             catch (CommunicationException commEx)
             {
-                throw new System.Runtime.InteropServices.COMException(commEx.GetType().FullName + "  " + Message);
+                throw new System.Runtime.InteropServices.COMException(commEx.GetType().FullName + "  " + g_MensajeInactividad);
             }
             catch (System.TimeoutException timeEx)
             {
-                throw new System.Runtime.InteropServices.COMException(timeEx.GetType().FullName + "  " + Message);
+                throw new System.Runtime.InteropServices.COMException(timeEx.GetType().FullName + "  " + g_MensajeInactividad);
             }
             catch (System.Exception ex)
             {
@@ -354,11 +354,11 @@ namespace KAcNovedBD
             }
             catch (CommunicationException commEx)
             {
-                throw new System.Runtime.InteropServices.COMException(commEx.GetType().FullName + "  " + Message);
+                throw new System.Runtime.InteropServices.COMException(commEx.GetType().FullName + "  " + g_MensajeInactividad);
             }
             catch (System.TimeoutException timeEx)
             {
-                throw new System.Runtime.InteropServices.COMException(timeEx.GetType().FullName + "  " + Message);
+                throw new System.Runtime.InteropServices.COMException(timeEx.GetType().FullName + "  " + g_MensajeInactividad);
             }
             catch (System.Exception ex)
             {
@@ -381,11 +381,11 @@ namespace KAcNovedBD
             }
             catch (CommunicationException commEx)
             {
-                throw new System.Runtime.InteropServices.COMException(commEx.GetType().FullName + "  " + Message);
+                throw new System.Runtime.InteropServices.COMException(commEx.GetType().FullName + "  " + g_MensajeInactividad);
             }
             catch (System.TimeoutException timeEx)
             {
-                throw new System.Runtime.InteropServices.COMException(timeEx.GetType().FullName + "  " + Message);
+                throw new System.Runtime.InteropServices.COMException(timeEx.GetType().FullName + "  " + g_MensajeInactividad);
             }
             catch (System.Exception ex)
             {
@@ -407,11 +407,11 @@ namespace KAcNovedBD
             }
             catch (CommunicationException commEx)
             {
-                throw new System.Runtime.InteropServices.COMException(commEx.GetType().FullName + "  " + Message);
+                throw new System.Runtime.InteropServices.COMException(commEx.GetType().FullName + "  " + g_MensajeInactividad);
             }
             catch (System.TimeoutException timeEx)
             {
-                throw new System.Runtime.InteropServices.COMException(timeEx.GetType().FullName + "  " + Message);
+                throw new System.Runtime.InteropServices.COMException(timeEx.GetType().FullName + "  " + g_MensajeInactividad);
             }
             catch (System.Exception ex)
             {
@@ -432,11 +432,11 @@ namespace KAcNovedBD
             }
             catch (CommunicationException commEx)
             {
-                throw new System.Runtime.InteropServices.COMException(commEx.GetType().FullName + "  " + Message);
+                throw new System.Runtime.InteropServices.COMException(commEx.GetType().FullName + "  " + g_MensajeInactividad);
             }
             catch (System.TimeoutException timeEx)
             {
-                throw new System.Runtime.InteropServices.COMException(timeEx.GetType().FullName + "  " + Message);
+                throw new System.Runtime.InteropServices.COMException(timeEx.GetType().FullName + "  " + g_MensajeInactividad);
             }
             catch (System.Exception ex)
             {
@@ -469,7 +469,7 @@ namespace KAcNovedBD
             }
             catch (System.TimeoutException timeEx)
             {
-                throw new System.Runtime.InteropServices.COMException(timeEx.GetType().FullName + "  " + Message);
+                throw new System.Runtime.InteropServices.COMException(timeEx.GetType().FullName + "  " + g_MensajeInactividad);
             }
             catch (System.Exception ex)
             {
@@ -493,11 +493,11 @@ namespace KAcNovedBD
             }
             catch (CommunicationException commEx)
             {
-                throw new System.Runtime.InteropServices.COMException(commEx.GetType().FullName + "  " + Message);
+                throw new System.Runtime.InteropServices.COMException(commEx.GetType().FullName + "  " + g_MensajeInactividad);
             }
             catch (System.TimeoutException timeEx)
             {
-                throw new System.Runtime.InteropServices.COMException(timeEx.GetType().FullName + "  " + Message);
+                throw new System.Runtime.InteropServices.COMException(timeEx.GetType().FullName + "  " + g_MensajeInactividad);
             }
             catch (System.Exception ex)
             {
@@ -505,7 +505,7 @@ namespace KAcNovedBD
             }
         }
 
-        String Message = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
+        String g_MensajeInactividad = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
 
 
         public void Set_Appserver(String pStServidor, String pStServicio)
