@@ -398,8 +398,7 @@ namespace KAcNovedBD
             try
             {
                 Object[] aux1 = (Object[])(pDataIN);
-                int v_GenerarRMT = com.GenerarRMT(aux1);
-                return v_GenerarRMT;
+                return com.GenerarRMT(aux1);
             }
             catch (FaultException faultEx)
             {
